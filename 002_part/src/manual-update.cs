@@ -19,7 +19,8 @@ using System.Web.Script.Serialization;
 
 internal sealed class UpdateRelease
 {
-    internal const string Origin = "https://downloads.example/usr/downloads/";
+    // PRIREZO_UPDATE_ORIGIN points the updater at another server, such as the stand-in in stubs/.
+    internal static readonly string Origin = Environment.GetEnvironmentVariable("PRIREZO_UPDATE_ORIGIN") ?? "https://downloads.example/usr/downloads/";
     const int MaxInstallerBytes = 100 * 1024 * 1024;
     const int MaxIndexBytes = 8192;
     private sealed class Index
