@@ -56,7 +56,7 @@ internal sealed class InstallerWindow : Form
         PictureBox logo = new PictureBox { SizeMode = PictureBoxSizeMode.Zoom, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 14, 10) };
         // The image is copied into a new Bitmap so the file can be released when the using block
         // disposes the loaded image.
-        using (Image brand = Image.FromFile(Path.Combine(work, @"texsync-ui\usr\stanter-assets\assets\texsync-mark.png"))) logo.Image = new Bitmap(brand);
+        using (Image brand = Image.FromFile(Path.Combine(work, "texsync-ui", "usr", "stanter-assets", "assets", "texsync-mark.png"))) logo.Image = new Bitmap(brand);
         Label title = new Label { Text = "TexSync Stanter", Font = new Font("Segoe UI", 23F, FontStyle.Bold), AutoSize = true, Dock = DockStyle.Top };
         versionCaption.Dock = DockStyle.Fill;
         versionCaption.ForeColor = Color.FromArgb(70, 101, 118);
