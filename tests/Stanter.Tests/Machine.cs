@@ -1,5 +1,6 @@
 extern alias installer;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -161,16 +162,17 @@ internal static class Ui
         return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
     }
 
-    internal static T Find<T>(Control root, Func<T, bool> match = null) where T : Control
+    internal static List<T> All<T>(Control root) where T : Control
     {
+        var found = new List<T>();
         foreach (Control child in root.Controls) {
-            var found = child as T;
-            if (found != null && (match == null || match(found))) return found;
-            found = Find(child, match);
-            if (found != null) return found;
+            if (child is T) found.Add((T)child);
+            found.AddRange(All<T>(child));
         }
-        return null;
+        return found;
     }
+
+    internal static T Find<T>(Control root, Func<T, bool> match = null) where T : Control { return All<T>(root).First(match ?? (_ => true)); }
 
     internal static void Click(Control root, string text) { Find<Button>(root, button => button.Text == text).PerformClick(); }
 }
