@@ -73,14 +73,9 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
     def authorized(self, origin=None):
-        """The token header must equal local-io.token; a POST must also come from its own origin."""
-        try:
-            with open(os.path.join(self.server.data, "local-io.token"), encoding="ascii") as source:
-                token = source.read().strip()
-        except OSError:
-            token = ""
+        """The token header must equal the local-io.token read at start; a POST must also come from its own origin."""
         given = self.headers.get("X-TexSync-Local-IO", "")
-        if not token or not secrets.compare_digest(given.encode(), token.encode()) or (origin and self.headers.get("Origin") != origin):
+        if not self.server.token or not secrets.compare_digest(given.encode(), self.server.token.encode()) or (origin and self.headers.get("Origin") != origin):
             self.answer(403, {"message": "Izin kendali lokal ditolak."})
             return False
         return True
@@ -158,10 +153,15 @@ def main():
     data = data_dir(parser.parse_args().root)
     with open(os.path.join(data, "site.json"), encoding="utf-8-sig") as source:
         site = json.load(source)
+    try:
+        with open(os.path.join(data, "local-io.token"), encoding="ascii") as source:
+            token = source.read().strip()
+    except OSError:
+        token = ""
     servers = []
     for port in (DASHBOARD_PORT, CENTER_PORT):
         server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
-        server.data, server.site = data, site
+        server.data, server.site, server.token = data, site, token
         servers.append(server)
     threading.Thread(target=poll, args=(data, site.get("mac")), daemon=True).start()
     threading.Thread(target=servers[1].serve_forever, daemon=True).start()
