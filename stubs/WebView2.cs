@@ -20,12 +20,10 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        internal string UserDataFolder;
-
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
         {
             Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
