@@ -246,7 +246,7 @@ def configure_batch(args):
 
 def uninstall(args):
     stop(args.root)
-    shutil.rmtree(os.path.join(args.root, "App"), ignore_errors=False)
+    shutil.rmtree(os.path.join(args.root, "App"))
     print("Aplikasi dilepas. Data tetap di %s." % data_dir(args.root))
 
 
