@@ -10,7 +10,7 @@ import argparse, hashlib, json, os, secrets, shutil, signal, sqlite3, subprocess
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 sys.path.insert(0, os.path.join(HERE, "App"))
-from stanter_server import DATABASE, data_dir  # noqa: E402
+from stanter_server import DATABASE, data_dir, write_json  # noqa: E402
 
 
 class Failure(Exception):
@@ -23,12 +23,6 @@ def read_json(path):
     if not isinstance(value, dict):
         raise Failure("Profil %s bukan objek JSON." % path)
     return value
-
-
-def write_json(path, value):
-    with open(path + ".tmp", "w", encoding="utf-8") as target:
-        json.dump(value, target, indent=2)
-    os.replace(path + ".tmp", path)
 
 
 def server_pid(root):

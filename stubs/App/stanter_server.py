@@ -34,6 +34,13 @@ def read_lan():
         return json.load(source)
 
 
+def write_json(path, value):
+    """Written beside the target first, so a reader never sees half a file."""
+    with open(path + ".tmp", "w", encoding="utf-8") as target:
+        json.dump(value, target, indent=2)
+    os.replace(path + ".tmp", path)
+
+
 def find_gateway(lan, mac):
     plain = lambda value: str(value or "").lower().replace("-", "").replace(":", "")
     return next((device for device in lan.get("devices", []) if plain(device.get("mac")) == plain(mac) and device.get("reachable")), None)
@@ -141,9 +148,7 @@ class Handler(BaseHTTPRequestHandler):
             if device is None or command.get("link") != link(device) or command.get("confirmValue") != device["do"][output]:
                 return self.answer(409, {"message": "Status DO berubah atau M100 terputus. Baca ulang sebelum mengirim perintah."})
             device["do"][output] = value
-            with open(os.environ["STANTER_LAN"] + ".tmp", "w", encoding="utf-8") as target:
-                json.dump(lan, target, indent=2)
-            os.replace(os.environ["STANTER_LAN"] + ".tmp", os.environ["STANTER_LAN"])
+            write_json(os.environ["STANTER_LAN"], lan)
         self.answer(200, {"message": "DO%d sekarang %s." % (output + 1, "ON" if value else "OFF")})
 
 
