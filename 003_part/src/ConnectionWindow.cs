@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -14,6 +15,7 @@ internal sealed class ConnectionWindow : Form
     private readonly TextBox collectorKey = new TextBox { MaxLength = 200, UseSystemPasswordChar = true };
     private readonly ComboBox devices = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
     private readonly Label scanStatus = new Label { AutoSize = true, MaximumSize = new Size(380, 0) };
+    private string importedName;
     internal Dictionary<string, object> Profile { get; private set; }
 
     internal ConnectionWindow(Dictionary<string, object> profile, bool cloud, string discovery, Func<List<Dictionary<string, object>>> scan, string selectedCloud)
@@ -48,6 +50,9 @@ internal sealed class ConnectionWindow : Form
             var find = new Button { Text = "Pindai USR" };
             InstallerWindow.Style(find, false, 136);
             grid.Controls.Add(find); grid.Controls.Add(devices); devices.Dock = DockStyle.Fill;
+            var load = new Button { Text = "Impor profil" };
+            InstallerWindow.Style(load, false, 136);
+            grid.Controls.Add(load); grid.SetColumnSpan(load, 2);
             grid.Controls.Add(scanStatus); grid.SetColumnSpan(scanStatus, 2);
             find.Click += async (_, __) => {
                 find.Enabled = false; devices.Items.Clear(); scanStatus.Text = "Memindai USR di jaringan lokal…";
@@ -61,12 +66,17 @@ internal sealed class ConnectionWindow : Form
                 if (found != null) foreach (var device in found) devices.Items.Add(device["mac"] + " · " + device["ip"]);
                 devices.Tag = found;
             };
+            load.Click += (_, __) => {
+                using (var dialog = new OpenFileDialog { Filter = "Profil mesin PrireZo (*.json)|*.json" })
+                    try { if (dialog.ShowDialog(this) == DialogResult.OK) Import(dialog.FileName); }
+                    catch (Exception error) { MessageBox.Show(this, error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Information); }
+            };
             devices.SelectedIndexChanged += (_, __) => { if (devices.SelectedIndex >= 0) mac.Text = Convert.ToString(((List<Dictionary<string, object>>)devices.Tag)[devices.SelectedIndex]["mac"]); };
         }
         AcceptButton = save; CancelButton = cancel;
         Shown += (_, __) => Setup.FitWindow(this);
         save.Click += (_, __) => {
-            try { Profile = Apply(profile, cloud, mac.Text, port.Text, diStart.Text, cloudUrl.Text, collectorKey.Text); DialogResult = DialogResult.OK; }
+            try { Profile = Apply(profile, cloud, mac.Text, port.Text, diStart.Text, cloudUrl.Text, collectorKey.Text); if (importedName != null) Profile["name"] = importedName; DialogResult = DialogResult.OK; }
             catch (ArgumentException error) { MessageBox.Show(this, error.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Information); }
         };
     }
@@ -92,6 +102,19 @@ internal sealed class ConnectionWindow : Form
         if (!int.TryParse(diStart.Trim(), out start) || start < 0) throw new ArgumentException("Alamat awal DI ekstensi harus 0 atau lebih.");
         result["port"] = modbus; result["di_extension_start"] = start;
         return result;
+    }
+
+    /// <summary>
+    /// Fills the connection fields from a profile that "Profil UART" exported. The file is read under
+    /// the export's own overwrite rule: at most 4096 bytes, JSON, format "prirezo-machine-1". Any
+    /// other file throws, and no field changes.
+    /// </summary>
+    internal void Import(string path)
+    {
+        object format;
+        var file = new FileInfo(path).Length <= 4096L ? Setup.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(path)) : null;
+        if (file == null || !file.TryGetValue("format", out format) || !object.Equals(format, "prirezo-machine-1")) throw new ArgumentException("File ini bukan profil mesin PrireZo.");
+        mac.Text = Value(file, "mac"); port.Text = Value(file, "port"); diStart.Text = Value(file, "di_extension_start"); importedName = Value(file, "name");
     }
 
     static string Value(Dictionary<string, object> profile, string key)

@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using Xunit;
 using ConnectionWindow = installer::ConnectionWindow;
 using InstallerWindow = installer::InstallerWindow;
+using PointLabelsWindow = installer::PointLabelsWindow;
 using Setup = installer::Setup;
 
 [Collection("machine")]
@@ -156,6 +157,25 @@ public class InstallerTests
         var profile = new Dictionary<string, object> { { "name", "Stanter 01" }, { "cloud_url", "" } };
         var saved = ConnectionWindow.Apply(profile, false, "9C-A5-25-A1-00-01", " 1502 ", "16", "", "");
         Assert.Equal(new object[] { "Stanter 01", "", "9ca525a10001", 1502, 16 }, new[] { "name", "cloud_url", "mac", "port", "di_extension_start" }.Select(key => saved[key]));
+    }
+
+    [Fact]
+    public void ConnectionImportsAnExportedMachineProfileAndRefusesAnotherFormat()
+    {
+        string folder = Machine.Temp(), exported = Path.Combine(folder, "PrireZo-9ca525a10002.json"), other = Path.Combine(folder, "other.json");
+        // Written as MachineProfileWindow's export writes it.
+        PointLabelsWindow.SaveJson(exported, Setup.Json.Serialize(new { format = "prirezo-machine-1", name = "Stanter 02", mac = "9ca525a10002", port = 1502, di_extension_start = 16 }));
+        PointLabelsWindow.SaveJson(other, "{\"format\":\"prirezo-machine-2\",\"mac\":\"9ca525a10003\"}");
+        var profile = new Dictionary<string, object> { { "name", "Stanter 01" }, { "mac", "9ca525a10001" }, { "port", 502 }, { "di_extension_start", 0 } };
+        using (var editor = Ui.Show(new ConnectionWindow(profile, false, null, null, null))) {
+            var fields = Ui.All<TextBox>(editor).Take(3).ToList();
+            Assert.Throws<ArgumentException>(() => editor.Import(other));
+            Assert.Equal(new[] { "9ca525a10001", "502", "0" }, fields.Select(field => field.Text));
+            editor.Import(exported);
+            Ui.Click(editor, "Simpan");
+            Assert.Equal(new object[] { "Stanter 02", "9ca525a10002", 1502, 16 }, new[] { "name", "mac", "port", "di_extension_start" }.Select(key => editor.Profile[key]));
+        }
+        Directory.Delete(folder, true);
     }
 
     [Theory]
