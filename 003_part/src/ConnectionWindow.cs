@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -105,15 +104,14 @@ internal sealed class ConnectionWindow : Form
     }
 
     /// <summary>
-    /// Fills the connection fields from a profile that "Profil UART" exported. The file is read under
-    /// the export's own overwrite rule: at most 4096 bytes, JSON, format "prirezo-machine-1". Any
-    /// other file throws, and no field changes.
+    /// Fills the connection fields from a profile that "Profil UART" exported, read under the
+    /// export's own overwrite rule (MachineProfileWindow.ReadExport). Any other file throws, and no
+    /// field changes.
     /// </summary>
     internal void Import(string path)
     {
-        object format;
-        var file = new FileInfo(path).Length <= 4096L ? Setup.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(path)) : null;
-        if (file == null || !file.TryGetValue("format", out format) || !object.Equals(format, "prirezo-machine-1")) throw new ArgumentException("File ini bukan profil mesin PrireZo.");
+        var file = MachineProfileWindow.ReadExport(path);
+        if (file == null) throw new ArgumentException("File ini bukan profil mesin PrireZo.");
         mac.Text = Value(file, "mac"); port.Text = Value(file, "port"); diStart.Text = Value(file, "di_extension_start"); importedName = Value(file, "name");
     }
 

@@ -102,6 +102,14 @@ internal sealed class MachineProfileWindow : Form {
         if (!Regex.IsMatch(value, @"\A[0-9a-f]{12}\z") || value == "000000000000" || (Convert.ToInt32(value.Substring(0, 2), 16) & 1) != 0) throw new ArgumentException("Masukkan MAC perangkat yang valid sesuai label M100.");
         return value;
     }
+    /// <summary>
+    /// An exported profile: the file is at most 4096 bytes and carries format "prirezo-machine-1",
+    /// else null. A file that is not JSON throws from Deserialize.
+    /// </summary>
+    internal static Dictionary<string, object> ReadExport(string path) {
+        object format; var file = new FileInfo(path).Length <= 4096L ? new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(path)) : null;
+        return file != null && file.TryGetValue("format", out format) && object.Equals(format, "prirezo-machine-1") ? file : null;
+    }
     internal MachineProfileWindow(string directory) {
         var json = new JavaScriptSerializer();
         // site.json is required here. A missing file throws out of the constructor, and the
@@ -138,7 +146,7 @@ internal sealed class MachineProfileWindow : Form {
                     // Overwriting is allowed only when the existing file is at most 4096 bytes and
                     // already carries format "prirezo-machine-1". Any other file, including one
                     // that is not JSON and makes Deserialize throw, aborts the export.
-                    if (File.Exists(dialog.FileName)) { object format; var old = new FileInfo(dialog.FileName).Length <= 4096L ? json.Deserialize<Dictionary<string, object>>(File.ReadAllText(dialog.FileName)) : null; if (old == null || !old.TryGetValue("format", out format) || !object.Equals(format, "prirezo-machine-1")) throw new IOException("Pilih nama file baru agar file lama tetap aman."); }
+                    if (File.Exists(dialog.FileName) && ReadExport(dialog.FileName) == null) throw new IOException("Pilih nama file baru agar file lama tetap aman.");
                     // Port and DI extension start are copied from this site, so the new machine
                     // uses the same values.
                     PointLabelsWindow.SaveJson(dialog.FileName, json.Serialize(new { format = "prirezo-machine-1", name = displayName, mac = newMac, port = site["port"], di_extension_start = site["di_extension_start"] }));
