@@ -46,8 +46,10 @@ internal sealed class LocalOutputWindow : Form {
                 // an error.
                 if (!Regex.IsMatch(code, "\\A[a-f0-9]{16}\\z")) throw new IOException("Kode belum tersedia. Periksa apakah Server Center sudah diperbarui dan aktif.");
                 Clipboard.SetText(code);
-                MessageBox.Show(this, "Kode disalin. Tempel ke konfirmasi DO di browser localhost dalam 2 menit. Kode berlaku untuk satu perintah.", "Izin browser localhost", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            } catch (Exception error) { MessageBox.Show(this, error.Message, "Kode browser belum tersedia"); }
+                // The window may have been closed while the request was pending; the code is copied
+                // all the same, with no message box on a disposed window.
+                if (!IsDisposed) MessageBox.Show(this, "Kode disalin. Tempel ke konfirmasi DO di browser localhost dalam 2 menit. Kode berlaku untuk satu perintah.", "Izin browser localhost", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            } catch (Exception error) { if (!IsDisposed) MessageBox.Show(this, error.Message, "Kode browser belum tersedia"); }
             finally { if (!IsDisposed) grant.Enabled = true; }
         };
         root.Controls.Add(grant);

@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
@@ -97,6 +99,14 @@ public class MaintenanceTests
         return (Dictionary<string, object>)request.Invoke(window, new[] { body, grant });
     }
 
+    /// <summary>The window's context, keeping what an async handler throws after its await.</summary>
+    sealed class Watched : SynchronizationContext
+    {
+        readonly SynchronizationContext windows = new WindowsFormsSynchronizationContext();
+        internal readonly List<Exception> Thrown = new List<Exception>();
+        public override void Post(SendOrPostCallback callback, object state) { windows.Post(delegate { try { callback(state); } catch (Exception error) { Thrown.Add(error); } }, null); }
+    }
+
     [Fact]
     public void LocalOutputSwitchesOnlyWithTheStateAndTokenItRead()
     {
@@ -120,6 +130,15 @@ public class MaintenanceTests
             File.WriteAllText(token, new string('A', 43));
             Assert.Equal("Izin kendali lokal ditolak.", Request(window)["message"]);
             File.WriteAllText(token, kept);
+            // Closing the window while the browser code is pending still copies it, with no
+            // message box on the disposed window and nothing thrown after.
+            var watched = new Watched();
+            SynchronizationContext.SetSynchronizationContext(watched);
+            Ui.Click(window, "Salin kode browser");
+            window.Close();
+            Ui.Until(() => Regex.IsMatch(Clipboard.GetText(), "\\A[a-f0-9]{16}\\z"));
+            Application.DoEvents();
+            Assert.Empty(watched.Thrown);
         }
     }
 }
