@@ -443,10 +443,12 @@ internal sealed class StanterDesktop : Form
         // The flag ignores repeated notifications, so the pre-fullscreen state is saved only once.
         if (web.ContainsFullScreenElement && !fullscreen) {
             previousState = WindowState; fullscreen = true;
-            FormBorderStyle = FormBorderStyle.None; WindowState = FormWindowState.Maximized;
+            // Normal first, so a window that was already maximized is sized again for its new
+            // border, here and on the way back.
+            FormBorderStyle = FormBorderStyle.None; WindowState = FormWindowState.Normal; WindowState = FormWindowState.Maximized;
         } else if (!web.ContainsFullScreenElement && fullscreen) {
             // The border is restored before the state so the window returns with its frame.
-            fullscreen = false; FormBorderStyle = FormBorderStyle.Sizable; WindowState = previousState;
+            fullscreen = false; FormBorderStyle = FormBorderStyle.Sizable; WindowState = FormWindowState.Normal; WindowState = previousState;
         }
     }
 }
