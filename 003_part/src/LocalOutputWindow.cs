@@ -98,12 +98,12 @@ internal sealed class LocalOutputWindow : Form {
             bool ready = Equals(values["ready"], true) && states.Length == outputs.Length;
             status.Text = result + (ready ? "M100 " + host + " · status terverifikasi" : "Menunggu status DO segar dari M100.");
             for (int index = 0; index < outputs.Length; index++) {
-                int itemIndex = index; bool? itemState = ready ? states[itemIndex] : null; Button button = outputs[itemIndex];
-                string state = "DO" + (itemIndex + 1); button.Text = state + (itemState == null ? " —" : itemState.Value ? " ON → OFF" : " OFF → ON");
-                button.Enabled = itemState != null;
+                bool? state = ready ? states[index] : null; Button button = outputs[index];
+                button.Text = "DO" + (index + 1) + (state == null ? " —" : state.Value ? " ON → OFF" : " OFF → ON");
+                button.Enabled = state != null;
                 // The Tag carries the opposite of the state just read as the new value, plus that
                 // read state as confirmValue. It stays null while the state is unknown.
-                button.Tag = itemState == null ? null : new { output = itemIndex, value = !itemState.Value, confirmValue = itemState.Value, link = values["link"] };
+                button.Tag = state == null ? null : new { output = index, value = !state.Value, confirmValue = state.Value, link = values["link"] };
                 // Removing before adding keeps exactly one SendOutput handler per button, however
                 // many times the state is reread.
                 button.Click -= SendOutput; button.Click += SendOutput;
