@@ -213,8 +213,7 @@ internal sealed class InstallerWindow : Form
         // No network interfaces is reported as an error whose message tells the user what to
         // connect.
         if (Convert.ToInt32(result["interfaces"]) == 0) throw new InvalidOperationException("Sambungkan laptop ke jaringan lokal USR, lalu pindai ulang.");
-        var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-        return serializer.ConvertToType<List<Dictionary<string, object>>>(result["devices"]);
+        return new System.Web.Script.Serialization.JavaScriptSerializer().ConvertToType<List<Dictionary<string, object>>>(result["devices"]);
     }
 
     private string RunGatewayScan(string command) {
