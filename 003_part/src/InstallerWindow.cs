@@ -374,7 +374,7 @@ internal sealed class InstallerWindow : Form
         // At most eight channels are shown. A null channel, or any channel while not live, shows a
         // dash. Example: live with 20.5 and null gives "1 20.5°", "2 —" and count 1.
         for (int i = 0; i < Math.Min(channels.Count, 8); i++) { bool ready = live && channels[i] != null; if (ready) count++; values.Add((i + 1) + " " + (ready ? Convert.ToDouble(channels[i]).ToString("0.0") + "°" : "—")); }
-        string usrUrl = null, machine = null, discovery = null; bool openLan;
+        string lanUrl = null, machine = null, discovery = null; bool publicNetwork;
         try {
             var network = ReadLocalStatus("/usr/stanter-network");
             object url; Uri parsed;
@@ -382,14 +382,14 @@ internal sealed class InstallerWindow : Form
             // its path is exactly /usr/stanter.html. Otherwise LanUrl stays null and the copy
             // button stays disabled.
             if (network.TryGetValue("lan", out url) && Uri.TryCreate(Convert.ToString(url), UriKind.Absolute, out parsed) && !parsed.IsLoopback && (parsed.Scheme == Uri.UriSchemeHttp || parsed.Scheme == Uri.UriSchemeHttps) && parsed.AbsolutePath == "/usr/stanter.html")
-                usrUrl = parsed.AbsoluteUri;
+                lanUrl = parsed.AbsoluteUri;
             if (network.TryGetValue("usr", out url) && Uri.TryCreate(Convert.ToString(url), UriKind.Absolute, out parsed)) machine = parsed.Host;
             if (network.TryGetValue("gateway_discovery", out url)) discovery = Convert.ToString(url);
             // A lan_status mentioning "Windows Public" is reported as LAN disabled rather than not
             // ready.
-            openLan = network.TryGetValue("lan_status", out url) && Convert.ToString(url).Contains("Windows Public");
-        } catch (System.Net.WebException) { openLan = false; }
-        return new LivePreview { Fresh = live && count > 0, LanUrl = usrUrl, Discovery = discovery, Summary = "STANTER 01  ·  " + (live ? count + "/8 kanal terbaca" : "Menunggu sampel") + "  ·  " + (usrUrl != null ? "LAN siap" : openLan ? "LAN nonaktif (Public)" : "LAN belum siap") + "  ·  " + (connected ? "Cloud terhubung" : "Data lokal") + "\nPT100  " + string.Join("   ", values) + "\n" + (machine != null ? "M100 terverifikasi: " + machine : (string.IsNullOrWhiteSpace(discovery) ? "Mencari M100 berdasarkan MAC." : discovery)) };
+            publicNetwork = network.TryGetValue("lan_status", out url) && Convert.ToString(url).Contains("Windows Public");
+        } catch (System.Net.WebException) { publicNetwork = false; }
+        return new LivePreview { Fresh = live && count > 0, LanUrl = lanUrl, Discovery = discovery, Summary = "STANTER 01  ·  " + (live ? count + "/8 kanal terbaca" : "Menunggu sampel") + "  ·  " + (lanUrl != null ? "LAN siap" : publicNetwork ? "LAN nonaktif (Public)" : "LAN belum siap") + "  ·  " + (connected ? "Cloud terhubung" : "Data lokal") + "\nPT100  " + string.Join("   ", values) + "\n" + (machine != null ? "M100 terverifikasi: " + machine : (string.IsNullOrWhiteSpace(discovery) ? "Mencari M100 berdasarkan MAC." : discovery)) };
     }
 
     private void RunAction(string action, string profile, string destination = null, string input = null, int keepDays = 7)
